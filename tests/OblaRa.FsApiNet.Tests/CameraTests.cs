@@ -83,16 +83,16 @@ namespace OblaRa.FsApiNet.Tests
         [Fact]
         public void FitsRoiAndFrameRate()
         {
-            // the stand-in's sensor is as high as the file's largest row + 1 (here 10) and reads 2000 rows a second
+            // the stand-in's sensor is as high as the file's largest row + 1 (here 10) and reads 100000 rows a second
             string id = Connect("roi.txt", "0;9;30");
             Assert.Equal(CameraStatusCode.Ok, Api.AdjustRoiAndFps(id, (Int32)RoiOperation.GetFpsForRoi, 5, out Int32 value));
-            Assert.Equal(400, value);
-            Api.AdjustRoiAndFps(id, (Int32)RoiOperation.GetRoiForFps, 1000, out value);
-            Assert.Equal(200, value);
+            Assert.Equal(20000, value);
+            Api.AdjustRoiAndFps(id, (Int32)RoiOperation.GetRoiForFps, 100000, out value);
+            Assert.Equal(10000, value);
             Api.AdjustRoiAndFps(id, (Int32)RoiOperation.SetRoiForFpsCentered, 4, out value);
-            Assert.Equal(500, value);
-            Api.AdjustRoiAndFps(id, (Int32)RoiOperation.GetRoiForFps, 1000, out value);
-            Assert.Equal(500, value);
+            Assert.Equal(25000, value);
+            Api.AdjustRoiAndFps(id, (Int32)RoiOperation.GetRoiForFps, 100000, out value);
+            Assert.Equal(25000, value);
             Api.AdjustRoiAndFps(id, (Int32)RoiOperation.GetRoiOffsetCentered, 4, out value);
             Assert.Equal(3, value);
 
