@@ -18,16 +18,19 @@
 #define ROW_RATE 100000 /* sensor rows read a second: frames per second = ROW_RATE / ROI rows */
 #define MAXDYN 16 /* sets of DynamicSensorCtrlParameters */
 #define NO_MEASUREMENT 9.999999e6f
+#define FLASH_DATA_MAX 1024 /* bytes of user data the flash keeps */
 
 /* CameraStatusCode's numbers */
 enum { Ok = 0, InstantionFailed = 1, NotConnected = 2, StartGrabbingFailed = 5, SetParameterFailed = 9, UnknownParameter = 10,
-       CameraNotFound = 11, ParamTypeInvalid = 14, FileNotFound = 16, ParamValueInvalid = 17 };
+       CameraNotFound = 11, ParamTypeInvalid = 14, FileNotFound = 16, ParamValueInvalid = 17,
+       SensorCalibrationFileNotSet = 18, InvalidCalibrationFile = 23, FlashDataLengthExceeded = 24, FileWrite = 28,
+       UninitializedFlash = 29 };
 
 typedef struct { float X, Y, I; int32_t phase; } Point;
 typedef struct { int32_t X; float Y, I; int32_t phase; } Peak;
 typedef struct { uint64_t fields; uint32_t queue; double frequency; uint32_t index; uint8_t input; float pulseWidth; int32_t location; } Header;
 typedef struct { int32_t location, height, offset; float pulseWidth; int32_t threshold; } DynSensorControl;
-enum { InputStateBit = 1, PulseWidthBit = 2, LocationBit = 4 };
+enum { PulseWidthBit = 2, LocationBit = 4 }; /* FsApi.Bit */
 
 typedef void (*RawImageCallback)(const char *, uint8_t *, int32_t *, Header *);
 typedef void (*FrameCallback)(const char *, uint8_t *, int32_t *, double *);
@@ -59,6 +62,10 @@ typedef struct
     volatile int grabbing, stop;
     int order, material, sensitivity, ndyn;
     DynSensorControl dyn[MAXDYN];
+    double xScale, zScale, fieldScale; /* micrometres a pixel: the flash's calibration (0: none), the field calibration's */
+    int32_t sensorType, dataLength, taken, smooth; /* taken: profiles the intensity calibration took in */
+    uint8_t *data;
+    double gain;
 } Cam;
 
 static Cam cams[MAXCAM];
@@ -163,6 +170,7 @@ int32_t _Close(void)
         _StopGrabbing(cams[i].id);
         free(cams[i].pts);
         free(cams[i].first);
+        free(cams[i].data);
     }
     memset(cams, 0, sizeof cams);
     ncams = 0;
@@ -488,4 +496,238 @@ int32_t _StopGrabbing(const char *id)
         c->grabbing = 0;
     }
     return Ok;
+}
+
+/* Calibration and the sensor's flash. A calibration file holds one number: micrometres a pixel. */
+
+static int32_t readScale(const char *file, double *scale)
+{
+    FILE *f = file ? fopen(file, "r") : NULL;
+    if (!f) return FileNotFound;
+    int valid = fscanf(f, "%lf", scale) == 1 && *scale > 0;
+    fclose(f);
+    return valid ? Ok : InvalidCalibrationFile;
+}
+
+static int32_t readScales(const char *xFile, const char *zFile, double *x, double *z)
+{
+    int32_t st = readScale(xFile, x);
+    return st ? st : readScale(zFile, z);
+}
+
+static int32_t writeScale(const char *file, double scale)
+{
+    FILE *f = file ? fopen(file, "w") : NULL;
+    if (!f) return FileWrite;
+    fprintf(f, "%.9g\n", scale);
+    fclose(f);
+    return Ok;
+}
+
+int32_t _CalibrationFlashWriter(const char *id, const char *xFile, const char *zFile, int32_t sensorType, const char *serial)
+{
+    CAM(id);
+    double x, z;
+    int32_t st = readScales(xFile, zFile, &x, &z);
+    if (st) return st;
+    c->xScale = x;
+    c->zScale = z;
+    c->sensorType = sensorType;
+    if (serial) snprintf(c->serial, sizeof c->serial, "%s", serial);
+    return Ok;
+}
+
+int32_t _CalibrationFlashReader(const char *id, const char *xFile, const char *zFile)
+{
+    CAM(id);
+    if (!c->zScale) return UninitializedFlash;
+    int32_t st = writeScale(xFile, c->xScale);
+    return st ? st : writeScale(zFile, c->zScale);
+}
+
+int32_t _ConvertPixelsToMicrometers(const char *id, float *x, float *z)
+{
+    CAM(id);
+    if (!c->zScale) return SensorCalibrationFileNotSet;
+    *x *= c->xScale;
+    *z *= c->zScale;
+    return Ok;
+}
+
+int32_t _WriteSensorData(const char *id, const uint8_t *data, int32_t length)
+{
+    CAM(id);
+    if ((uint32_t)length > FLASH_DATA_MAX) return FlashDataLengthExceeded;
+    free(c->data);
+    c->data = malloc(length + 1);
+    memcpy(c->data, data, length);
+    c->dataLength = length;
+    return Ok;
+}
+
+int32_t _ReadSensorData(const char *id, uint8_t **data, intptr_t *length)
+{
+    CAM(id);
+    if (!c->data) return UninitializedFlash;
+    *data = c->data;
+    *length = c->dataLength;
+    return Ok;
+}
+
+typedef struct
+{
+    double averageStd, maximumStd, minimumStd, averageIntensity, usedPulseLength;
+    uint64_t calibrationBlock;
+    double averageAbsoluteDeviation, maximumAbsoluteDeviation, grooveMeasurements[5];
+    uint64_t numOfGrooveMeasurements;
+    double calculatedGrooveCorrection, profileZValues[2048], profileStdDevValues[2048];
+} FieldCalibrationResults;
+
+/* the calibration block is the camera's profiles: z in micrometres by the z file, per column over the profiles */
+int32_t _FieldCalibrationStart(const char *id, const char *xFile, const char *zFile, const double *expected, int32_t n,
+                               FieldCalibrationResults *r)
+{
+    CAM(id);
+    double x, z, count[2048] = { 0 }, sum[2048] = { 0 }, squares[2048] = { 0 }, intensity = 0, mean = 0, measured = 0, wanted = 0;
+    int32_t st = readScales(xFile, zFile, &x, &z), columns = 0, points = 0, width = c->width < 2048 ? c->width : 2048;
+    if (st) return st;
+    if (n < 1 || n > 5) return ParamValueInvalid;
+    for (int i = 0; i < c->npts; i++)
+    {
+        Point *p = &c->pts[i];
+        if (p->I <= 0 || p->X >= width) continue;
+        count[(int)p->X]++;
+        sum[(int)p->X] += p->Y * z;
+        squares[(int)p->X] += p->Y * z * p->Y * z;
+        intensity += p->I;
+        points++;
+    }
+    memset(r->profileZValues, 0, sizeof r->profileZValues);
+    memset(r->profileStdDevValues, 0, sizeof r->profileStdDevValues);
+    r->averageStd = r->maximumStd = r->averageAbsoluteDeviation = r->maximumAbsoluteDeviation = 0;
+    for (int col = 0; col < width; col++)
+    {
+        if (!count[col]) continue;
+        double m = r->profileZValues[col] = sum[col] / count[col];
+        double sd = r->profileStdDevValues[col] = sqrt(fmax(0, squares[col] / count[col] - m * m));
+        if (!columns || sd < r->minimumStd) r->minimumStd = sd;
+        r->maximumStd = fmax(r->maximumStd, sd);
+        r->averageStd += sd;
+        mean += m;
+        columns++;
+    }
+    r->averageStd /= columns;
+    mean /= columns;
+    for (int col = 0; col < width; col++)
+    {
+        if (!count[col]) continue;
+        r->averageAbsoluteDeviation += fabs(r->profileZValues[col] - mean) / columns;
+        r->maximumAbsoluteDeviation = fmax(r->maximumAbsoluteDeviation, fabs(r->profileZValues[col] - mean));
+    }
+    r->averageIntensity = intensity / points;
+    Param *pulseWidth = param(c, -1, "PulseWidth");
+    r->usedPulseLength = pulseWidth && pulseWidth->type == 'f' ? pulseWidth->v.f : 0;
+    for (int i = 0; i < n; i++) /* the height range in the i-th of n equal slices of the columns */
+    {
+        double low = INFINITY, high = -INFINITY;
+        for (int col = i * width / n; col < (i + 1) * width / n; col++)
+            if (count[col]) { low = fmin(low, r->profileZValues[col]); high = fmax(high, r->profileZValues[col]); }
+        r->grooveMeasurements[i] = high > low ? high - low : 0;
+        measured += r->grooveMeasurements[i];
+        wanted += expected[i];
+    }
+    r->numOfGrooveMeasurements = n;
+    r->calculatedGrooveCorrection = wanted / measured;
+    c->fieldScale = z * r->calculatedGrooveCorrection;
+    return Ok;
+}
+
+int32_t _FieldCalibrationSave(const char *id, const char *file)
+{
+    CAM(id);
+    return c->fieldScale ? writeScale(file, c->fieldScale) : SensorCalibrationFileNotSet;
+}
+
+static void writePgm(const char *file, const uint8_t *image, int width, int height)
+{
+    FILE *f = file ? fopen(file, "wb") : NULL;
+    if (!f) return;
+    fprintf(f, "P5\n%d %d\n255\n", width, height);
+    fwrite(image, 1, width * height, f);
+    fclose(f);
+}
+
+int32_t _IntensityCalibrationStart(const char *id, const char *xFile, const char *zFile, const char *intensityFile,
+                                   int32_t smoothHorizontal, double gain)
+{
+    CAM(id);
+    double x, z;
+    int32_t st = readScales(xFile, zFile, &x, &z);
+    FILE *f = intensityFile && *intensityFile ? fopen(intensityFile, "r") : NULL;
+    if (st) return st;
+    if (intensityFile && *intensityFile && !f) return FileNotFound;
+    if (f) fclose(f);
+    if (gain <= 0) return ParamValueInvalid;
+    c->smooth = smoothHorizontal;
+    c->gain = gain;
+    c->taken = 0;
+    return Ok;
+}
+
+/* takes in one more profile, writes the frame of those taken so far and answers the fraction done */
+double _IntensityCalibrationProgress(const char *id, const char *bitmap)
+{
+    Cam *c = find(id);
+    if (!c || !c->connected || !c->nprof) return 0;
+    if (c->taken < c->nprof) c->taken++;
+    uint8_t *image = malloc(c->width * c->height);
+    frame(c, 0, c->taken, image);
+    writePgm(bitmap, image, c->width, c->height);
+    free(image);
+    return (double)c->taken / c->nprof;
+}
+
+/* each column's factor: gain x (mean intensity / the column's mean intensity), averaged with its neighbours when smoothing */
+static double *factors(Cam *c)
+{
+    double *f = calloc(c->width, sizeof *f), *sum = calloc(c->width, sizeof *f), *count = calloc(c->width, sizeof *f), total = 0;
+    int points = 0;
+    for (int i = 0; i < c->first[c->taken]; i++)
+        if (c->pts[i].I > 0) { sum[(int)c->pts[i].X] += c->pts[i].I; count[(int)c->pts[i].X]++; total += c->pts[i].I; points++; }
+    for (int x = 0; x < c->width; x++) f[x] = count[x] ? c->gain * (total / points) / (sum[x] / count[x]) : c->gain;
+    memcpy(sum, f, c->width * sizeof *f);
+    for (int x = 0; x < c->width && c->smooth; x++)
+    {
+        int from = x > 0 ? x - 1 : x, to = x < c->width - 1 ? x + 1 : x;
+        f[x] = 0;
+        for (int i = from; i <= to; i++) f[x] += sum[i] / (to - from + 1);
+    }
+    free(sum);
+    free(count);
+    return f;
+}
+
+void _IntensityCalibrationStop(const char *id, const char *correctedBitmap)
+{
+    Cam *c = find(id);
+    if (!c || !c->connected) return;
+    double *f = factors(c);
+    uint8_t *image = malloc(c->width * c->height);
+    frame(c, 0, c->taken, image);
+    for (int i = 0; i < c->width * c->height; i++) image[i] = (uint8_t)fmin(255, image[i] * f[i % c->width]);
+    writePgm(correctedBitmap, image, c->width, c->height);
+    free(image);
+    free(f);
+}
+
+int32_t _IntensityCalibrationSave(const char *id, const char *outputFile)
+{
+    Cam *c = find(id);
+    FILE *out = c && c->connected && c->taken && outputFile ? fopen(outputFile, "w") : NULL;
+    if (!out) return 0;
+    double *f = factors(c);
+    for (int x = 0; x < c->width; x++) fprintf(out, "%.9g\n", f[x]);
+    fclose(out);
+    free(f);
+    return 1;
 }
