@@ -256,6 +256,13 @@ int32_t _GetLayerFloatParameter(const char *id, int32_t layer, const char *name,
     return (uint32_t)layer > 9 ? ParamValueInvalid : getParam(id, layer, name, 'f', v, sizeof *v);
 }
 
+/* the camera's float parameter of that name, or NULL where none is set as a float */
+static float *floatParam(Cam *c, const char *name)
+{
+    Param *p = param(c, -1, name);
+    return p && p->type == 'f' ? &p->v.f : NULL;
+}
+
 int32_t _GetParameterSupport(const char *id, const char *name, bool *supported)
 {
     CAM(id);
@@ -386,7 +393,7 @@ static Point *profile(Cam *c, int k, int32_t *count)
 
 static void header(Cam *c, int k, Header *h)
 {
-    Param *pulseWidth = param(c, -1, "PulseWidth");
+    float *pulseWidth = floatParam(c, "PulseWidth");
     int set = -1;
     memset(h, 0, sizeof *h);
     h->index = h->location = k;
@@ -396,7 +403,7 @@ static void header(Cam *c, int k, Header *h)
     for (int i = 0; i < c->ndyn; i++)
         if (c->dyn[i].location <= k && (set < 0 || c->dyn[i].location > c->dyn[set].location)) set = i;
     if (set >= 0) h->pulseWidth = c->dyn[set].pulseWidth;
-    else if (pulseWidth && pulseWidth->type == 'f') h->pulseWidth = pulseWidth->v.f;
+    else if (pulseWidth) h->pulseWidth = *pulseWidth;
     else return;
     h->fields |= PulseWidthBit;
 }
@@ -441,7 +448,7 @@ static void *grab(void *arg)
         Header *h = &headers[k];
         header(c, k, h);
         Point *p = profile(c, k, &count);
-        int32_t left = h->queue, bytes = frame(c, k, k + 1, image);
+        int32_t left = h->queue, bytes = c->rawImage || c->frame ? frame(c, k, k + 1, image) : 0;
         if (c->profile) c->profile(c->id, p, &count, h);
         if (c->pointCloud) c->pointCloud(c->id, p, &count, &left, &h->frequency, &h->index);
         if (c->peaks)
@@ -625,8 +632,8 @@ int32_t _FieldCalibrationStart(const char *id, const char *xFile, const char *zF
         r->maximumAbsoluteDeviation = fmax(r->maximumAbsoluteDeviation, fabs(r->profileZValues[col] - mean));
     }
     r->averageIntensity = intensity / points;
-    Param *pulseWidth = param(c, -1, "PulseWidth");
-    r->usedPulseLength = pulseWidth && pulseWidth->type == 'f' ? pulseWidth->v.f : 0;
+    float *pulseWidth = floatParam(c, "PulseWidth");
+    r->usedPulseLength = pulseWidth ? *pulseWidth : 0;
     for (int i = 0; i < n; i++) /* the height range in the i-th of n equal slices of the columns */
     {
         double low = INFINITY, high = -INFINITY;
