@@ -101,7 +101,7 @@ namespace OblaRa.FsApiNet.Model
                 this.DynCtrlHeight = setHeight;
                 this.DynCtrlOffset = setOffset;
                 this.DynCtrlPulseWidth = setPulseWidth;
-                this.DynCtrlThreshold = (Int32)UInt16.MaxValue;
+                this.DynCtrlThreshold = UInt16.MaxValue;
             }
             public DynSensorControl(Int32 setLocation, Int32 setHeight, Int32 setOffset, float setPulseWidth, Int32 setThreshold) {
                 this.DynCtrlLocation = setLocation;
@@ -147,7 +147,7 @@ namespace OblaRa.FsApiNet.Model
         unsafe private delegate void LineUnmanagedCallback(string cameraId, int layerId, float* zValues, float* intensityValues, int lineLength, double xStep, Header* header);
         
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        unsafe private delegate void BatchUnmanagedCallback(string cameraId, int layerId, float* zValues, float* intensityValues, int lineLength, int batchLength, double xStep, Header* headerLastLine);
+        unsafe private delegate void BatchUnmanagedCallback(string cameraId, int layerId, float* zValues, float* intensityValues, int lineLength, int batchLength, double xStep, Header* lineHeaders);
         #endregion
 
         #region lib imported methods ////////////////////////////////////////////
