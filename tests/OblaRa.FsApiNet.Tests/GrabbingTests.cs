@@ -5,7 +5,7 @@ using System.Threading;
 using OblaRa.FsApiNet.Model;
 using Xunit;
 
-#pragma warning disable CS0618 // the obsolete callbacks are still jobs of FsApi
+#pragma warning disable CS0618 // the obsolete callbacks are still part of FsApi
 
 namespace OblaRa.FsApiNet.Tests
 {
